@@ -118,7 +118,7 @@ namespace RavenDesktop {
         /// The user's SID is part of every name, so mutexes, events and maps are shared only
         /// between processes of the same user session.
         /// </summary>
-        public static readonly string Prefix = "Local\\RavenDesktop-" + WindowsIdentity.GetCurrent().User.Value + "-";
+        public static readonly string Prefix = "Local\\RavenDesktop-" + new Func<string>(() => { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } })() + "-";
         public static bool Acquire(Mutex mutex) {
             // An abandoned mutex still passes ownership to this wait, so the call counts as
             // acquired.

@@ -16,7 +16,7 @@ class Setup {
 /// The user's SID and the Local namespace keep each user's mutex and events apart from other users
 /// and sessions.
 /// </summary>
-static readonly string Prefix = "Local\\RavenDesktop-" + WindowsIdentity.GetCurrent().User.Value + "-";
+static readonly string Prefix = "Local\\RavenDesktop-" + new Func<string>(() => { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return Environment.UserName; } })() + "-";
 static EventWaitHandle shutdown;
 /// <summary>
 /// An abandoned mutex means the previous holder died, and ownership passes to this call, so it
