@@ -14,7 +14,6 @@ using Xunit;
 
 // Named maps, mutexes and events do not cross processes under Mono, so what needs them is run in
 // this process; the rest runs the built programs as their users do.
-[Collection("jobs")]
 public class JobTests {
     private static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
     private static Process Start(string exe, string arguments) {
@@ -22,19 +21,15 @@ public class JobTests {
         return Process.Start(new ProcessStartInfo(mono ? "mono" : Path.Combine(Folder, exe), (mono ? Path.Combine(Folder, exe) + " " : "") + arguments) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Folder });
     }
-    private static string Ran(string exe, string arguments) {
-        string file = Path.GetTempFileName();
-        using (Process process = Start(exe, arguments + " " + file)) { process.StandardError.ReadToEnd(); Assert.True(process.WaitForExit(30000)); }
-        return File.ReadAllText(file);
+    /// <summary>Runs a program with its output file last and gives what it wrote to stderr.</summary>
+    private static string Run(string exe, string arguments, string file) {
+        using (Process process = Start(exe, arguments + " " + file)) { string errors = process.StandardError.ReadToEnd(); Assert.True(process.WaitForExit(30000)); return errors; }
     }
     [Fact]
     public void SelfTestPassesTheRulesAndReachesTheWatchdog() {
-        string file = Path.GetTempFileName();
-        using (Process process = Start("RavenDesktop.exe", "--self-test " + file)) {
-            string errors = process.StandardError.ReadToEnd(); process.WaitForExit();
-            // Under Mono the watchdog child cannot open this process's map, so the hotkey check is as far as it gets.
-            Assert.True(File.ReadAllText(file).StartsWith("PASS") || errors.Contains("Hotkey non disponibile nel collaudo."), errors);
-        }
+        string file = Path.GetTempFileName(), errors = Run("RavenDesktop.exe", "--self-test", file);
+        // Under Mono the watchdog child cannot open this process's map, so the hotkey check is as far as it gets.
+        Assert.True(File.ReadAllText(file).StartsWith("PASS") || errors.Contains("Hotkey non disponibile nel collaudo."), errors);
     }
     [Fact]
     public void GuardHoldsTheHotkeyAndRevokesOnAMissedHeartbeat() {
@@ -53,7 +48,7 @@ public class JobTests {
     [Fact]
     public void StatusPreviewWritesAPngOfTheWindow() {
         string file = Path.GetTempFileName();
-        using (Process process = Start("RavenDesktop.exe", "--status-preview " + file)) { process.StandardError.ReadToEnd(); Assert.True(process.WaitForExit(30000)); }
+        Run("RavenDesktop.exe", "--status-preview", file);
         using (Image image = Image.FromFile(file)) { Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, image.RawFormat); Assert.True(image.Width >= 440 && image.Height >= 390); }
     }
     [Fact]
@@ -105,7 +100,11 @@ public class JobTests {
         }
     }
     [Fact]
-    public void SetupVerifiesItsPayload() { Assert.StartsWith("PASS", Ran("RavenDesktopSetup.exe", "--verify-package")); }
+    public void SetupVerifiesItsPayload() {
+        string file = Path.GetTempFileName();
+        Run("RavenDesktopSetup.exe", "--verify-package", file);
+        Assert.StartsWith("PASS", File.ReadAllText(file));
+    }
     [Fact]
     public void SetupLockKeepsOutASecondCopy() {
         MethodInfo main = Assembly.LoadFrom(Path.Combine(Folder, "RavenDesktopSetup.exe")).GetType("Setup").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
