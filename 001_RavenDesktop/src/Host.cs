@@ -24,6 +24,7 @@ namespace RavenDesktop {
         private readonly MemoryMappedViewAccessor status = MemoryMappedFile.CreateOrOpen(DesktopIpc.Prefix + "Status", 4096L).CreateViewAccessor(), guard = MemoryMappedFile.CreateOrOpen(DesktopIpc.Prefix + "Guard", 64L).CreateViewAccessor();
         private string token, raven = "non verificato";
         private long stamp;
+        private readonly int pid = Process.GetCurrentProcess().Id;
         private bool visible, connected, observing, diagnostic;
         public Host(string origin) {
             Text = "Raven Desktop 0.1.4 · Impostazioni"; ClientSize = new Size(440, 170);
@@ -37,7 +38,7 @@ namespace RavenDesktop {
             // A new token for every consent; the page must present it with each command.
             allow.CheckedChanged += delegate { token = allow.Checked ? Guid.NewGuid().ToString("N") : null; stamp = Stopwatch.GetTimestamp(); Send("consent", token ?? ""); };
             guard.Write(0, Stopwatch.GetTimestamp());
-            Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--watchdog " + Process.GetCurrentProcess().Id + " " + DesktopIpc.Prefix + "Guard") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden }).Dispose();
+            Process.Start(new ProcessStartInfo(Application.ExecutablePath, "--watchdog " + pid + " " + DesktopIpc.Prefix + "Guard") { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden }).Dispose();
             CreateHandle();
             new Thread(Read) { IsBackground = true }.Start();
             timer.Interval = 250; timer.Tick += delegate { Tick(); }; timer.Start();
@@ -113,7 +114,7 @@ namespace RavenDesktop {
             if (settings.WaitOne(0)) ShowSettings();
             bool guarded = guard.ReadInt64(24) != 0 && guard.ReadInt32(20) == 1;
             byte[] bytes = Encoding.UTF8.GetBytes(JsonFields.Serializer().Serialize(new Dictionary<string, object> {
-                { "stamp", now }, { "pid", Process.GetCurrentProcess().Id }, { "extension", connected ? "collegata" : "in attesa" }, { "raven", raven },
+                { "stamp", now }, { "pid", pid }, { "extension", connected ? "collegata" : "in attesa" }, { "raven", raven },
                 { "operation", (observing ? "Osservazione attiva" : "Osservazione ferma") + (token != null ? " · controllo abilitato" : " · controllo disabilitato") + (diagnostic ? " · diagnostica" : "") },
                 { "guard", guarded ? "Sicurezza: attiva · Ctrl+Alt+F10 e watchdog" : "Sicurezza: watchdog non attivo" } }));
             int generation = status.ReadInt32(0) | 1;
