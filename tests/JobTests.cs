@@ -86,9 +86,9 @@ public class JobTests {
             Func<string, Dictionary<string, object>> ask = message => {
                 byte[] bytes = Encoding.UTF8.GetBytes(message), head = new byte[4];
                 input.Write(BitConverter.GetBytes(bytes.Length), 0, 4); input.Write(bytes, 0, bytes.Length); input.Flush();
-                for (int read = 0; read < 4; ) read += output.Read(head, read, 4 - read);
+                Assert.True(Host.Fill(output, head));
                 byte[] body = new byte[BitConverter.ToInt32(head, 0)];
-                for (int read = 0; read < body.Length; ) read += output.Read(body, read, body.Length - read);
+                Assert.True(Host.Fill(output, body));
                 return JsonFields.Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(body));
             };
             using (var frame = new MemoryStream(Convert.FromBase64String((string)ask("{\"raven\":\"online\",\"action\":\"observe\"}")["frame"])))

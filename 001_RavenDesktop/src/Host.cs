@@ -59,7 +59,7 @@ namespace RavenDesktop {
             }
             BeginInvoke((Action)delegate { timer.Stop(); Dispose(); });
         }
-        private static bool Fill(Stream input, byte[] buffer) {
+        internal static bool Fill(Stream input, byte[] buffer) {
             for (int read = 0, count; read < buffer.Length; read += count) if ((count = input.Read(buffer, read, buffer.Length - read)) <= 0) return false;
             return true;
         }
