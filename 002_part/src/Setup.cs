@@ -78,10 +78,11 @@ static void EnsureStopped(string dir){
   foreach(Process p in Process.GetProcessesByName("RavenDesktop")){
    using(p){
     // Only copies under this folder count, and they are asked to close once; a process that has
-    // already exited is skipped, while an unreadable module path aborts instead of being ignored.
+    // already exited is skipped, and so is one whose module path is denied (another user's copy,
+    // outside this user's folder), while any other unreadable module path aborts.
     try{if(p.MainModule.FileName.StartsWith(dir+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)){sameOsRunning=true;if(attempt==0)p.CloseMainWindow();}}
     catch(InvalidOperationException){}
-    catch(Win32Exception){throw new Exception("Impossibile verificare Raven Desktop: chiudilo prima di continuare.");}
+    catch(Win32Exception ex){if(ex.NativeErrorCode!=5)throw new Exception("Impossibile verificare Raven Desktop: chiudilo prima di continuare.");}
    }
   }
   if(!sameOsRunning)return;
