@@ -30,15 +30,15 @@ namespace RavenDesktop {
                 if (Policy.Fresh(Stopwatch.GetTimestamp(), 1L)) Environment.Exit(4);
                 // Text with a newline, or longer than 80 characters, must be rejected.
                 if (!Policy.TextValid("macchina rossa, caff?") || Policy.TextValid("x\n") || Policy.TextValid(new string('a', 81))) Environment.Exit(5);
-                long nowVerify = Stopwatch.GetTimestamp();
+                long now = Stopwatch.GetTimestamp();
                 // A refresh is expected only when both values match and are under 61 seconds old.
-                if (!Policy.Refreshable(nowVerify, nowVerify - 10L * Stopwatch.Frequency, "same", "same") ||
-                    Policy.Refreshable(nowVerify, nowVerify - 10L * Stopwatch.Frequency, "old", "changed") ||
-                    Policy.Refreshable(nowVerify, nowVerify - 61L * Stopwatch.Frequency, "same", "same")) Environment.Exit(6);
+                if (!Policy.Refreshable(now, now - 10L * Stopwatch.Frequency, "same", "same") ||
+                    Policy.Refreshable(now, now - 10L * Stopwatch.Frequency, "old", "changed") ||
+                    Policy.Refreshable(now, now - 61L * Stopwatch.Frequency, "same", "same")) Environment.Exit(6);
                 string name = "Local\\RavenDesktop-Test-" + Guid.NewGuid().ToString("N");
                 using (var map = MemoryMappedFile.CreateNew(name, 64L))
-                using (var map_accessor = map.CreateViewAccessor()) {
-                    map_accessor.Write(0, Stopwatch.GetTimestamp());
+                using (var view = map.CreateViewAccessor()) {
+                    view.Write(0, Stopwatch.GetTimestamp());
                     // The watchdog receives this process's ID and the shared map name, in that
                     // order.
                     var psi = new ProcessStartInfo(Application.ExecutablePath, "--watchdog " + Process.GetCurrentProcess().Id + " " + name) {
@@ -48,14 +48,14 @@ namespace RavenDesktop {
                         try {
                             // Polls for at most 50 × 20 ms = 1 s until the watchdog writes a
                             // nonzero value at offset 24. Only then is offset 20 read.
-                            for (int attempt = 0; attempt < 50 && map_accessor.ReadInt64(24) == 0; attempt++) Thread.Sleep(20);
-                            if (map_accessor.ReadInt32(20) != 1) throw new Exception("Hotkey non disponibile nel collaudo.");
+                            for (int attempt = 0; attempt < 50 && view.ReadInt64(24) == 0; attempt++) Thread.Sleep(20);
+                            if (view.ReadInt32(20) != 1) throw new Exception("Hotkey non disponibile nel collaudo.");
                             // Back-dating the heartbeat by 3 seconds makes it look missed to the
                             // watchdog. The 200 ms pause gives the watchdog time to set the revoke
                             // flag at offset 16.
-                            map_accessor.Write(0, Stopwatch.GetTimestamp() - 3L * Stopwatch.Frequency);
+                            view.Write(0, Stopwatch.GetTimestamp() - 3L * Stopwatch.Frequency);
                             Thread.Sleep(200);
-                            if (map_accessor.ReadInt32(16) != 1) throw new Exception("Watchdog non ha revocato il controllo.");
+                            if (view.ReadInt32(16) != 1) throw new Exception("Watchdog non ha revocato il controllo.");
                         } finally {
                             // The child is killed in finally so a failed check never leaves a
                             // watchdog running after the test exits.
@@ -200,15 +200,15 @@ namespace RavenDesktop {
             Dictionary<string, object> snapshot = null;
             try {
                 using (var map = MemoryMappedFile.OpenExisting(DesktopIpc.Prefix + "Status", MemoryMappedFileRights.Read))
-                using (var map_accessor = map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read)) {
+                using (var view = map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read)) {
                     // The generation works as a sequence counter. An odd value means a write is in
                     // progress. Only 1 to 3499 bytes are accepted.
-                    int generation = map_accessor.ReadInt32(0), length = map_accessor.ReadInt32(4);
+                    int generation = view.ReadInt32(0), length = view.ReadInt32(4);
                     if ((generation & 1) == 0 && length > 0 && length < 3500) {
-                        byte[] bytes = new byte[length]; map_accessor.ReadArray(8, bytes, 0, length);
+                        byte[] bytes = new byte[length]; view.ReadArray(8, bytes, 0, length);
                         // Reading the generation again after the copy drops a snapshot that was
                         // overwritten while it was being read.
-                        if (generation == map_accessor.ReadInt32(0)) snapshot = JsonFields.Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bytes));
+                        if (generation == view.ReadInt32(0)) snapshot = JsonFields.Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bytes));
                     }
                 }
             } catch { }

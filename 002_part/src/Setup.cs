@@ -74,18 +74,18 @@ static void EnsureStopped(string dir){
  try{using(EventWaitHandle stop=EventWaitHandle.OpenExisting(Prefix+"EmergencyStop"))stop.Set();}catch(WaitHandleCannotBeOpenedException){}
  // 50 checks at 100 ms give running copies about 5 seconds to exit.
  for(int attempt=0;attempt<50;attempt++){
-  bool sameOsRunning=false;
+  bool running=false;
   foreach(Process p in Process.GetProcessesByName("RavenDesktop")){
    using(p){
     // Only copies under this folder count, and they are asked to close once; a process that has
     // already exited is skipped, and so is one whose module path is denied (another user's copy,
     // outside this user's folder), while any other unreadable module path aborts.
-    try{if(p.MainModule.FileName.StartsWith(dir+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)){sameOsRunning=true;if(attempt==0)p.CloseMainWindow();}}
+    try{if(p.MainModule.FileName.StartsWith(dir+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)){running=true;if(attempt==0)p.CloseMainWindow();}}
     catch(InvalidOperationException){}
     catch(Win32Exception ex){if(ex.NativeErrorCode!=5)throw new Exception("Impossibile verificare Raven Desktop: chiudilo prima di continuare.");}
    }
   }
-  if(!sameOsRunning)return;
+  if(!running)return;
   System.Threading.Thread.Sleep(100);
  }
  throw new Exception("Una versione precedente di Raven Desktop e ancora aperta. Chiudi le schede Raven in Chrome e la finestra di stato, poi riprova. Nessun processo e stato terminato forzatamente.");
