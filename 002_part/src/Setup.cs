@@ -28,17 +28,17 @@ static void Main(string[] args){
 int parent=Array.IndexOf(args,"--wait-parent");
 // Gives the process that launched this copy up to 10 seconds to exit, and quits if it is still
 // running; an ArgumentException means it has already gone.
-if(parent>=0&&args.Length>parent+1){try{Process p=Process.GetProcessById(int.Parse(args[parent+1]));using(p){if(!p.WaitForExit(10000))return;}}catch(ArgumentException){}}
+if(parent>=0&&args.Length>parent+1){try{using(Process p=Process.GetProcessById(int.Parse(args[parent+1])))if(!p.WaitForExit(10000))return;}catch(ArgumentException){}}
 Mutex mutex=new Mutex(false,Prefix+"Setup");
 // With --lock-test, a held lock gives exit code 23 and no dialog.
 try{if(!Acquire(mutex)){if(!args.Contains("--lock-test")){MessageBox.Show("Installazione o disinstallazione Raven gia aperta. Usa la finestra esistente.","Raven Desktop");return;}Environment.ExitCode=23;return;}
-try{if(args.Length==2&&args[0]=="--lock-test"){File.WriteAllText(args[1],"locked");System.Threading.Thread.Sleep(3000);return;}Run(args);}finally{if(shutdown!=null)shutdown.Dispose();mutex.ReleaseMutex();}}finally{if(mutex!=null)mutex.Dispose();}
+try{if(args.Length==2&&args[0]=="--lock-test"){File.WriteAllText(args[1],"locked");Thread.Sleep(3000);return;}Run(args);}finally{if(shutdown!=null)shutdown.Dispose();mutex.ReleaseMutex();}}finally{if(mutex!=null)mutex.Dispose();}
 }
 static void Run(string[] args){
 Application.EnableVisualStyles(); try{
 // Nothing is installed here: every required entry must exist (backslashes read as slashes), and
 // any entry path containing ".." or rooted fails the check before PASS is written.
-if(args.Length==2&&args[0]=="--verify-package"){using (Stream s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")){using(ZipArchive z=new ZipArchive(s,ZipArchiveMode.Read)){string[] required={"RavenDesktop.exe","extension-id.txt","LEGGIMI.txt","extension/manifest.json","extension/worker.js"};foreach(string requiredPath in required)if(!z.Entries.Any(e=>e.FullName.Replace('\\', '/')==requiredPath))throw new Exception("File pacchetto mancante: "+requiredPath);foreach(ZipArchiveEntry e in z.Entries)if(e.FullName.Contains("..")||Path.IsPathRooted(e.FullName))throw new Exception("Percorso pacchetto non valido");File.WriteAllText(args[1],"PASS: installer payload and safe paths; no installation or registry changes.");}}return;}
+if(args.Length==2&&args[0]=="--verify-package"){using (Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")){using(ZipArchive z=new ZipArchive(s,ZipArchiveMode.Read)){string[] required={"RavenDesktop.exe","extension-id.txt","LEGGIMI.txt","extension/manifest.json","extension/worker.js"};foreach(string requiredPath in required)if(!z.Entries.Any(e=>e.FullName.Replace('\\', '/')==requiredPath))throw new Exception("File pacchetto mancante: "+requiredPath);foreach(ZipArchiveEntry e in z.Entries)if(e.FullName.Contains("..")||Path.IsPathRooted(e.FullName))throw new Exception("Percorso pacchetto non valido");File.WriteAllText(args[1],"PASS: installer payload and safe paths; no installation or registry changes.");}}return;}
 // Runs from a temp copy so the installed folder, including this executable, can be deleted; the
 // copy waits for this process to exit first.
 if(args.Contains("--uninstall-launch")){string temp=Path.Combine(Path.GetTempPath(),"RavenDesktop-Uninstall-"+Guid.NewGuid().ToString("N")+".exe");File.Copy(Application.ExecutablePath,temp);Process.Start(new ProcessStartInfo(temp,"--uninstall --wait-parent "+Process.GetCurrentProcess().Id){UseShellExecute=true});return;}
@@ -47,7 +47,7 @@ string dir=Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.S
 // reach outside the install folder.
 if(args.Contains("--uninstall")){if(MessageBox.Show("Rimuovere Raven Desktop? Chiudi prima le sessioni Raven in Chrome.","Raven Desktop",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;EnsureStopped(dir); if(!string.Equals(dir,Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RavenDesktop")),StringComparison.OrdinalIgnoreCase)||(Directory.Exists(dir)&&(File.GetAttributes(dir)&FileAttributes.ReparsePoint)!=0))throw new Exception("Percorso di rimozione non sicuro.");Registry.CurrentUser.DeleteSubKeyTree(@"Software\Google\Chrome\NativeMessagingHosts\it.raven.desktop",false);Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RavenDesktop",false);if(Directory.Exists(dir))Directory.Delete(dir,true);string link=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),"Raven Desktop.lnk");if(File.Exists(link))File.Delete(link);MessageBox.Show("Raven Desktop rimosso. Rimuovi anche l’estensione da Chrome.");return;}
 if(MessageBox.Show("Installa Raven Desktop 0.1.4 beta per questo utente?\n\nNon abilita il controllo del PC. Mouse e tastiera richiederanno un consenso locale separato.\n\nDestinazione: "+dir,"Raven Desktop",MessageBoxButtons.YesNo,MessageBoxIcon.Information)!=DialogResult.Yes)return;
-EnsureStopped(dir);Directory.CreateDirectory(dir);using(Stream s=System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")){using(ZipArchive z=new ZipArchive(s,ZipArchiveMode.Read))foreach(ZipArchiveEntry e in z.Entries){
+EnsureStopped(dir);Directory.CreateDirectory(dir);using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")){using(ZipArchive z=new ZipArchive(s,ZipArchiveMode.Read))foreach(ZipArchiveEntry e in z.Entries){
  // Directory entries have an empty Name. The trailing separator in the prefix check stops a
  // sibling folder such as "RavenDesktop2" from passing.
  if(string.IsNullOrEmpty(e.Name))continue;string output=Path.GetFullPath(Path.Combine(dir,e.FullName));if(!output.StartsWith(dir+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new Exception("Percorso pacchetto non valido");Directory.CreateDirectory(Path.GetDirectoryName(output));using(Stream i=e.Open())using(FileStream fs=File.Create(output))i.CopyTo(fs);}}
@@ -86,7 +86,7 @@ static void EnsureStopped(string dir){
    }
   }
   if(!running)return;
-  System.Threading.Thread.Sleep(100);
+  Thread.Sleep(100);
  }
  throw new Exception("Una versione precedente di Raven Desktop e ancora aperta. Chiudi le schede Raven in Chrome e la finestra di stato, poi riprova. Nessun processo e stato terminato forzatamente.");
 }}
